@@ -1,0 +1,22 @@
+using System.Windows;
+
+namespace Evritra.Voice.ActionEngine.WindowManagement
+{
+    /// <summary>
+    /// A window's state, geometry and placement, together with its monitor's rectangle, index,
+    /// count and DPI.
+    /// </summary>
+    public struct WC_MonitorInfo
+    {
+        public bool IsMaximized;
+        public bool IsMinimized;
+        public (double, double, double, double) PlacementFrac;
+        public Rect WindowRect;
+        public Native.WINDOWPLACEMENT WindowPlacement;
+        public Rect MonitorRect;
+        public int IdxMonitor;
+        public int NumMonitors;
+        public uint XDpi;
+        public uint YDpi;
+    }
+}
