@@ -1048,6 +1048,24 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
         }
 
         /// <summary>
+        /// Reads an Internet shortcut (.url file): its file name and the URL= line of its
+        /// [InternetShortcut] section, null when there is none.
+        /// </summary>
+        /// <param name="path">Path to the URI shortcut.</param>
+        /// <returns>Link name and URI.</returns>
+        private static (string linkName, string uri) GetURILinkInfo(string path)
+        {
+            string uri = File.ReadLines(path)
+                .SkipWhile(line => !line.Trim().Equals("[InternetShortcut]", StringComparison.OrdinalIgnoreCase))
+                .Skip(1)
+                .TakeWhile(line => !line.TrimStart().StartsWith("["))
+                .Where(line => line.StartsWith("URL=", StringComparison.OrdinalIgnoreCase))
+                .Select(line => line.Substring(4).Trim())
+                .FirstOrDefault();
+            return (Path.GetFileNameWithoutExtension(path), uri);
+        }
+
+        /// <summary>
         /// Process an EXE file found in a root start menu directory but without a shortcut.
         /// </summary>
         /// <param name="file">Name of the file to be processed.</param>

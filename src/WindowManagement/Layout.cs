@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using System.Linq;
-using Evritra.Voice.ActionEngine.Native;
+using static Evritra.Voice.ActionEngine.WindowManagement.Native;
 using Microsoft.Extensions.Logging;
 
 namespace Evritra.Voice.ActionEngine.WindowManagement

@@ -957,7 +957,7 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
                         foreach (WindowWrapper w in openedWins[i])
                         {
                             logger.LogInformation($"{className}", @"DoZOrdering", @" Bringing " + w.WindowShortName + " to front");
-                            WindowManager.ForceWindowForeground(w.WindowHandle, TimeSpan.FromMilliseconds(0), tryToMaintainMaximizedAfterForce: false);
+                            WindowManager.ForceWindowForeground(w.WindowHandle, TimeSpan.FromMilliseconds(0));
                         }
                     }
                 }
@@ -1273,7 +1273,7 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
                 else {
                     ResizeOrMaxWindowWithCmdShowValidation(p.Key, p.Value);
                 }
-                WindowManager.ForceWindowForeground(p.Key.WindowHandle, duration: TimeSpan.FromMilliseconds(0), tryToMaintainMaximizedAfterForce: false);
+                WindowManager.ForceWindowForeground(p.Key.WindowHandle, TimeSpan.FromMilliseconds(0));
             }
             WindowManager.Instance.ClearRestoreStates();
 

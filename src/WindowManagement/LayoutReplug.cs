@@ -1,4 +1,4 @@
-using Evritra.Voice.ActionEngine.Native;
+using static Evritra.Voice.ActionEngine.WindowManagement.Native;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using System;

@@ -10,7 +10,7 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
     {
         public bool IsMaximized;
         public bool IsMinimized;
-        public (double, double, double, double) PlacementFrac;
+        public (double frac_left, double frac_top, double frac_right, double frac_bottom) PlacementFrac;
         public Rect WindowRect;
         public Native.WINDOWPLACEMENT WindowPlacement;
         public Rect MonitorRect;

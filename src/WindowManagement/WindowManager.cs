@@ -8,17 +8,13 @@ using System.Runtime.InteropServices.ComTypes;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Evritra.Voice.Utilities.Extensions;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
-using static Evritra.Voice.ActionEngine.SystemSettings.DisplaySettings;
 using System.Drawing;
 using System.Timers;
 using System.Runtime.Remoting.Messaging;
 using System.Windows.Automation;
 using System.Xml.Linq;
-using Evritra.Voice.ActionEngine.SystemSettings;
-using Windows.Graphics;
 using System.Windows.Input;
 
 namespace Evritra.Voice.ActionEngine.WindowManagement
@@ -732,7 +728,7 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
             {
                 try
                 {
-                    winList.Add(new WindowWrapper(hWnd, processList: processList));
+                    winList.Add(new WindowWrapper(hWnd, procList: processList));
                 }
                 catch (Exception e)
                 {
@@ -1024,7 +1020,7 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
             // apps that have finished initialising, or elevated windows, are added; other windows
             // are not stored but still raise ForegroundWindowChanged.
             if (!m_windows.ContainsKey(hWnd)) {
-                WindowWrapper newWindow = new WindowWrapper(hWnd, newWindow: true);
+                WindowWrapper newWindow = new WindowWrapper(hWnd, waitWinRT: true);
 
                 logger.LogDebug(className, "TForegroundWindowEvent", 
                     $"HandleforegroundWindowEvent(tid={threadId}) created newwindow {newWindow.WindowShortName}, m_windows has {m_windows.Count} entries.");
@@ -1635,9 +1631,9 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
 
             logger.LogInformation(className, "ResizeOrMaxWindow", $"Resizing {w.WindowShortName} | {w.WindowText} to ({Wp})");
 
-            // Force is set for Resize, Snap, Maximize and Move, and cleared for Restore, Replug
+            // restorable is set for Resize, Snap, Maximize and Move, and cleared for Restore, Replug
             // and LoadLayout.
-            w.Resize(Wp, Force: isWindowResizableAfterRestoredORMayCallResizeMultipleTimesAfterRestoreDue2UnknownAppflakiness);
+            w.Resize(Wp, restorable: isWindowResizableAfterRestoredORMayCallResizeMultipleTimesAfterRestoreDue2UnknownAppflakiness);
 
             if (resizeNewlyUnmaximizedWinToCorrectRectAfterRestore) { // may not work for all applications
                 w.ResizeWithWindowRect(wc.MonitorInfo.WindowRect);

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Evritra.Voice.ActionEngine.Utilities;
 using Microsoft.Extensions.Logging;
 
 namespace Evritra.Voice.ActionEngine.WindowManagement {
@@ -516,7 +515,7 @@ namespace Evritra.Voice.ActionEngine.WindowManagement {
                 return false;
             }
         }
-        protected internal void Resize(Native.WINDOWPLACEMENT placement, bool restorable) {
+        protected internal void Resize(Native.WINDOWPLACEMENT placement, bool restorable = false) {
             if (restorable) {
                 // Each Old* value is captured only while empty. A chain of restorable resizes
                 // keeps the state from before the first one, and Restore goes back to that.

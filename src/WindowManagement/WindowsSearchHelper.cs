@@ -1,4 +1,4 @@
-using Evritra.Voice.ActionEngine.Logging;
+using static Evritra.Voice.ActionEngine.Logging;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
