@@ -445,16 +445,14 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
 
             newWindowRect = WindowManager.Instance.GetMonitorInfo(idxMonitor).WorkArea;
 
-            // WindowRect multiplies the work area's Left and Top by the fractions instead of
-            // adding an offset. Only the size part follows fraction × work-area dimension.
             return new WC_MonitorInfo {
                 IsMaximized = (w.ShowState == Native.WindowPlacementState.Maximize),
                 PlacementFrac = placementFrac,
                 MonitorRect = newWindowRect,
                 // moderated these lines as casting WorkArea's RECT Width and Height to int was spitting out weird ints
                 WindowRect = new System.Windows.Rect(
-                    Convert.ToInt32(newWindowRect.Left * placementFrac.Item1),
-                    Convert.ToInt32(newWindowRect.Top * placementFrac.Item2),
+                    Convert.ToInt32(newWindowRect.Left + placementFrac.Item1 * newWindowRect.Width),
+                    Convert.ToInt32(newWindowRect.Top + placementFrac.Item2 * newWindowRect.Height),
                     Convert.ToInt32(placementFrac.Item3 * newWindowRect.Width),
                     Convert.ToInt32(placementFrac.Item4 * newWindowRect.Height)
                 ),
@@ -509,8 +507,8 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
                 PlacementFrac = placementFrac,
                 MonitorRect = windowRect,
                 WindowRect = new System.Windows.Rect(
-                    Convert.ToInt32(windowRect.Left * placementFrac.Item1),
-                    Convert.ToInt32(windowRect.Top * placementFrac.Item2),
+                    Convert.ToInt32(windowRect.Left + placementFrac.Item1 * windowRect.Width),
+                    Convert.ToInt32(windowRect.Top + placementFrac.Item2 * windowRect.Height),
                     Convert.ToInt32(placementFrac.Item3 * windowRect.Width),
                     Convert.ToInt32(placementFrac.Item4 * windowRect.Height)
                 ),
@@ -1950,20 +1948,26 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
         /// <returns>List<System.Windows.Rect></returns>
         public List<System.Windows.Rect> GetLeftOverRects(System.Windows.Rect intersection, System.Windows.Rect targ) {
             List<System.Windows.Rect> rects = new List<System.Windows.Rect>();
-            // The intersection spans the target's full height, so the only leftover is the strip
-            // to its left or right. For example, with targ (0,0,100,50) and intersection
+            // The intersection spans the target's full height, so the leftovers are the strips
+            // to its left and right. For example, with targ (0,0,100,50) and intersection
             // (0,0,30,50), the leftover is (30,0,70,50).
             if (intersection.Height == targ.Height) {           //horizontal rectangle destructor i.e. two rectangles are left and right of each other, and overlaid on the same horizontal plane
                 if (intersection.TopLeft == targ.TopLeft) { //intersection on left
                     rects.Add(new System.Windows.Rect(intersection.TopRight, new System.Windows.Size(targ.Width - intersection.Width, intersection.Height)));
                 } else if (intersection.TopRight == targ.TopRight) { //intersection on right
                     rects.Add(new System.Windows.Rect(targ.TopLeft, new System.Windows.Size(targ.Width - intersection.Width, intersection.Height)));
+                } else { //intersection in the middle
+                    rects.Add(new System.Windows.Rect(targ.TopLeft, new System.Windows.Size(intersection.Left - targ.Left, targ.Height)));
+                    rects.Add(new System.Windows.Rect(intersection.TopRight, new System.Windows.Size(targ.Right - intersection.Right, targ.Height)));
                 }
             } else if (intersection.Width == targ.Width) {      //vertical rectangle destructor
                 if (intersection.TopLeft == targ.TopLeft) { //intersection on top
                     rects.Add(new System.Windows.Rect(intersection.BottomLeft, new System.Windows.Size(targ.Width, targ.Height - intersection.Height)));
                 } else if (intersection.BottomLeft == targ.BottomLeft) { //intersection on bottom
-                    rects.Add(new System.Windows.Rect(intersection.TopRight, new System.Windows.Size(targ.Width, targ.Height - intersection.Height)));
+                    rects.Add(new System.Windows.Rect(targ.TopLeft, new System.Windows.Size(targ.Width, targ.Height - intersection.Height)));
+                } else { //intersection in the middle
+                    rects.Add(new System.Windows.Rect(targ.TopLeft, new System.Windows.Size(targ.Width, intersection.Top - targ.Top)));
+                    rects.Add(new System.Windows.Rect(intersection.BottomLeft, new System.Windows.Size(targ.Width, targ.Bottom - intersection.Bottom)));
                 }
             } else if (intersection.TopLeft == targ.TopLeft) {
                 rects.Add(new System.Windows.Rect(intersection.TopRight, new System.Windows.Size(targ.Width - intersection.Width, intersection.Height)));
@@ -1983,7 +1987,7 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
                 rects.Add(new System.Windows.Rect(targ.Left, intersection.Bottom, targ.Width, targ.Height - intersection.Height));
             } else if (intersection.Left == targ.Left) { //rectangular horizontal intersection
                 rects.Add(new System.Windows.Rect(targ.TopLeft, new System.Windows.Size(intersection.Width, intersection.Top - targ.Top)));
-                rects.Add(new System.Windows.Rect(intersection.BottomRight, new System.Windows.Size(intersection.Width, targ.Bottom - intersection.Bottom)));
+                rects.Add(new System.Windows.Rect(intersection.BottomLeft, new System.Windows.Size(intersection.Width, targ.Bottom - intersection.Bottom)));
                 rects.Add(new System.Windows.Rect(intersection.Right, targ.Top, targ.Right - intersection.Right, targ.Height));
             } else if (intersection.Right == targ.Right) { //rectangular horizontal intersection
                 rects.Add(new System.Windows.Rect(intersection.Left, targ.Top, intersection.Width, intersection.Top - targ.Top));
@@ -1995,7 +1999,7 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
                 rects.Add(new System.Windows.Rect(targ.TopLeft, new System.Windows.Size(targ.Width, intersection.Top - targ.Top)));
             } else if (intersection.Left > targ.Left && intersection.Right < targ.Right && intersection.Top > targ.Top && intersection.Bottom < targ.Bottom) { //o intersection
                 rects.Add(new System.Windows.Rect(targ.TopLeft, new System.Windows.Size(intersection.Left - targ.Left, targ.Height)));
-                rects.Add(new System.Windows.Rect(intersection.TopRight, new System.Windows.Size(targ.Right - intersection.Right, targ.Height)));
+                rects.Add(new System.Windows.Rect(intersection.Right, targ.Top, targ.Right - intersection.Right, targ.Height));
                 rects.Add(new System.Windows.Rect(intersection.Left, targ.Top, intersection.Width, intersection.Top - targ.Top));
                 rects.Add(new System.Windows.Rect(intersection.BottomLeft, new System.Windows.Size(intersection.Width, targ.Bottom - intersection.Bottom)));
             } else {
