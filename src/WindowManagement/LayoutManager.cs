@@ -542,6 +542,7 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
             if (possibleMatches.Count == 1) { return possibleMatches.First.Value.Item3; }
 
             //weed out matches based on match count
+            rightNo = possibleMatches.Min(m => m.Item2);
             cur = possibleMatches.First;
             while (cur != null)
             {
@@ -558,12 +559,13 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
             if (possibleMatches.Count == 1) { return possibleMatches.First.Value.Item3; }
 
             //weed out matches based on score again
+            maxScore = possibleMatches.Max(m => m.Item1);
             cur = possibleMatches.First;
             while (cur != null)
             {
                 var nxt = cur.Next;
-                // Last pass compares the exact score; at least one entry still holds the maxScore,
-                // so First is never null here.
+                // Last pass keeps the best exact score among the survivors, so First is never
+                // null here.
                 if (cur.Value.Item1 < maxScore)
                 {
                     possibleMatches.Remove(cur);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows;
 using Evritra.Voice.ActionEngine.WindowManagement;
 using Xunit;
@@ -163,13 +164,13 @@ namespace Evritra.Voice.ActionEngine.Tests
         }
 
         [Fact]
-        public void ForceWindowForegroundBringsABackWindowToTheFront()
+        public async Task ForceWindowForegroundBringsABackWindowToTheFront()
         {
             using (var back = Clock(0, 0, 200, 200))
             using (var front = Clock(100, 100, 200, 200))
             {
                 Assert.Equal(front.Window.WindowHandle, Native.GetForegroundWindow());
-                Assert.True(WindowManager.ForceWindowForeground(back.Window.WindowHandle, TimeSpan.FromSeconds(2)).Result);
+                Assert.True(await WindowManager.ForceWindowForeground(back.Window.WindowHandle, TimeSpan.FromSeconds(2)));
                 Assert.Equal(back.Window.WindowHandle, Native.GetForegroundWindow());
             }
         }
