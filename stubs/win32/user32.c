@@ -1,5 +1,5 @@
 /* Stand-in for user32.dll: the windows, monitors, keyboard input and WinEvent hooks of the Windows
-   desktop, answered from the X server as shared/win32-standin.md describes. Only the functions
+   desktop, answered from the X server. Only the functions
    that the library calls are exported. */
 #include <errno.h>
 #include <poll.h>

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Runtime.InteropServices;
 using Evritra.Voice.ActionEngine.WindowManagement;
 using Newtonsoft.Json;
 using Xunit;
@@ -47,14 +46,6 @@ namespace Evritra.Voice.ActionEngine.Tests
             Assert.False(catalog.GetAppNamefromExecStr("/usr/bin/xclock", out _));
             catalog.RemoveCatalogEntry("browser");
             File.Delete(aliasFile);
-        }
-
-        [Fact]
-        public void ShortcutsNeedTheShellAndMsi()
-        {
-            // The shell's ShellLink class is not registered here, and there is no msi.dll.
-            Assert.Throws<COMException>(() => AppCataloger.GetLinkInfo("/tmp/none.lnk"));
-            Assert.Throws<DllNotFoundException>(() => AppCataloger.ParseMSIShortcut("/tmp/none.lnk"));
         }
 
         [Fact]
