@@ -66,8 +66,9 @@ namespace Evritra.Voice.ActionEngine.Tests
                 Assert.True(manager.GetZOrder()[handle] >= 0);
                 Assert.Contains(handle, manager.GetAllReleventWindowsInZOrder());
             }
+            // WindowDestroyed is raised just after the window leaves the list, on the hook's thread.
+            TestApp.WaitUntil(() => destroyed.Contains(handle), "WindowDestroyed not raised");
             manager.WindowDestroyed -= onDestroyed;
-            Assert.Contains(handle, destroyed);
             Assert.DoesNotContain(manager.GetAllOpenWindows(), w => w.WindowHandle == handle);
         }
 
