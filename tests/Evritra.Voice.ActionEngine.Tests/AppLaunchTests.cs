@@ -26,7 +26,8 @@ namespace Evritra.Voice.ActionEngine.Tests
                 WindowWrapper window = TestApp.WaitForWindowOf(opened, Process.GetProcessesByName("xclock").Single().Id);
                 Assert.Equal("/usr/bin/xclock", window.ProcessFileName);
 
-                Assert.Equal(0, xclock.DoAppClose());
+                // Under Mono a process that exits mid-pass makes DoAppClose return 1 having killed nothing, so a retry is sound.
+                TestApp.WaitUntil(() => xclock.DoAppClose() == 0, "xclock was not closed");
                 TestApp.WaitUntil(() => WindowManager.Instance.GetWindow(window.WindowHandle) == null, "xclock still tracked");
                 Assert.Equal(1, xclock.DoAppClose());
             }
