@@ -143,13 +143,12 @@ namespace Evritra.Voice.ActionEngine
 			  CompareOptions.IgnoreCase | CompareOptions.IgnoreSymbols) == 0;
 		}
 		/// <summary>
-		/// Equals ignores symbols but this hash only strips whitespace, so "a-b" and "ab" compare
-		/// equal yet can hash differently, which breaks lookups in hashed collections. A null
+		/// Hashes with the same culture and options as Equals, so "a-b" and "ab" hash alike. A null
 		/// argument throws.
 		/// </summary>
 		public int GetHashCode(string obj)
 		{
-			return obj.KeyNormalize().GetHashCode();
+			return CultureInfo.CurrentCulture.CompareInfo.GetHashCode(obj, CompareOptions.IgnoreCase | CompareOptions.IgnoreSymbols);
 		}
 	}
 }

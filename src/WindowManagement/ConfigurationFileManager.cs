@@ -69,9 +69,8 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
 					string fullPath = Path.GetFullPath(path);
 
 					if (Path.IsPathRooted(fullPath)) {
-						// Substring test on the full path, so the allowed folder may appear
-						// anywhere within it.
-						if (fullPath.Contains(appData) || fullPath.Contains(localApp)) {
+						// The full path must lie inside one of the allowed folders, in any letter case.
+						if (fullPath.StartsWith(appData + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || fullPath.StartsWith(localApp + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) {
 							logger.LogDebug("Path supplied directory allowed");
 							if (!string.IsNullOrEmpty(filename) || !string.IsNullOrEmpty(Path.GetExtension(filename))) {
 								logger.LogDebug("Path has a specified filename.");

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Evritra.Voice.ActionEngine.WindowManagement;
 using Evritra.Voice.FuzzyMatching;
 using Evritra.Voice.FuzzyMatching.Extensions;
@@ -28,6 +29,7 @@ namespace Evritra.Voice.ActionEngine.Tests
             Assert.True(comparer.Equals("Note-Pad", "notepad"));
             Assert.Equal(0, comparer.Compare("A b", "ab"));
             Assert.True(comparer.Compare("alpha", "beta") < 0);
+            Assert.Single(new HashSet<string>(new[] { "Note-Pad", "notepad" }, comparer));
         }
 
         [Fact]
@@ -60,6 +62,12 @@ namespace Evritra.Voice.ActionEngine.Tests
             Assert.Throws<KeyNotFoundException>(() => cache["b"]);
             Assert.Throws<ArgumentNullException>(() => cache[null]);
             Assert.Throws<ArgumentNullException>(() => cache[null] = 1);
+
+            // The indexer and Add, used from two threads, keep the list and map consistent.
+            Task.WaitAll(
+                Task.Run(() => { for (int i = 0; i < 200000; i++) _ = cache[i % 2 == 0 ? "a" : "c"]; }),
+                Task.Run(() => { for (int i = 0; i < 200000; i++) cache.Add(i % 2 == 0 ? "a" : "c", i); }));
+            Assert.True(cache.TryGetValue("a", out _) && cache.TryGetValue("c", out _));
         }
 
         [Fact]
@@ -74,6 +82,8 @@ namespace Evritra.Voice.ActionEngine.Tests
             Assert.True(Directory.Exists(Path.GetDirectoryName(named)));
             Assert.Equal(Path.Combine(root, "Alias", "alias.json"), files.CreatePathname(null, ConfigurationFileManager.WindowManagementFolders.Alias));
             Assert.Equal(Path.Combine(root, "Layouts", "layouts.json"), files.CreatePathname("/etc/evil.txt", ConfigurationFileManager.WindowManagementFolders.Layouts));
+            Assert.Equal(Path.Combine(root, "Layouts", "layouts.json"),
+                files.CreatePathname(Path.Combine(local + "-other", "evritra-test", "mine.txt"), ConfigurationFileManager.WindowManagementFolders.Layouts));
             Assert.Equal(Path.Combine(local, "evritra-test", "mine.json"),
                 files.CreatePathname(Path.Combine(local, "evritra-test", "mine.txt"), ConfigurationFileManager.WindowManagementFolders.Layouts));
         }

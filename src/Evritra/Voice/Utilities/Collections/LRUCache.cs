@@ -101,8 +101,7 @@ namespace Evritra.Voice.Utilities.Collections
 		/// <returns></returns>
 		public V this[K key]
 		{
-			// This getter is not synchronized, unlike Get, so concurrent use with the other
-			// members can corrupt the list and map.
+			[MethodImpl(MethodImplOptions.Synchronized)]
 			get
 			{
 				if (key == null)
