@@ -225,7 +225,7 @@ namespace Evritra.Voice.ActionEngine.BrowserLaunch
         {
             try
             {
-                var process = new Process();
+                using var process = new Process();
                 if (!string.IsNullOrEmpty(processInfo.FileName))
                 {
                     process.StartInfo.FileName = processInfo.FileName;

@@ -379,8 +379,8 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
             this.LoadAliasUDE();
 
             // Instantiate and clear out the dictionaries. Pass in our KeyComparer to the SortedDictionary.
-            this.appExecList = this.appExecList ?? new SortedDictionary<string, AppLaunchParams>(new KeyComparer());
-            this.reverseAppList = this.reverseAppList ?? new SortedDictionary<string, string>(new KeyComparer());
+            this.appExecList = new SortedDictionary<string, AppLaunchParams>(new KeyComparer());
+            this.reverseAppList = new SortedDictionary<string, string>(new KeyComparer());
 
             // Get the Win32 apps first.
             this.GetAllWin32Apps();
@@ -1313,12 +1313,13 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
         /// </summary>
         private void LoadAliasUDE()
         {
+            this.appAliasList = this.appAliasList ?? new SortedDictionary<string, string>(new KeyComparer());
             if (File.Exists(this.appAliasFilename))
             {
                 try
                 {
                     // An empty file returns early and keeps whatever alias list was loaded before,
-                    // which is null on a first load.
+                    // which is empty on a first load.
                     string json = File.ReadAllText(this.appAliasFilename);
 
                     if (string.IsNullOrEmpty(json))
@@ -1341,7 +1342,6 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
             else
             {
                 this.logger.LogError(className, nameof(this.LoadAliasUDE), $"'{this.appAliasFilename}' not exist ...");
-                this.appAliasList = this.appAliasList ?? new SortedDictionary<string, string>(new KeyComparer());
             }
         }
 

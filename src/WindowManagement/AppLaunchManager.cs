@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Logging;
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -73,7 +74,7 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
             // First matching window ends the watch: unsubscribe and cancel the timeout so later
             // windows are ignored.
             WindowManager.Instance.NewWindowOpened -= this.handlerRef;
-            this.handlerTimer.Dispose();
+            this.handlerTimer?.Dispose();
         }
 
         /// <summary>
@@ -139,9 +140,9 @@ Launching app {this.appName}:
                     string priFile = appInfo.InitFile == null ? $"fname={appInfo.ExecStr}" : $"fname={appInfo.InitFile}, desiredFname={appInfo.ExecStr}";
                     this.logger.LogWarning(ClassName, nameof(DoAppLaunch), $"Exception launching Win32 process with {priFile}: {ex.Message}");
 
-                    // Only this exact message causes the catalog entry to be removed; any other
-                    // wording falls through to the generic branch with the same return code.
-                    if (ex.Message.Equals("The requested operation requires elevation"))
+                    // Only ERROR_ELEVATION_REQUIRED (740) causes the catalog entry to be removed;
+                    // any other error falls through to the generic branch with the same return code.
+                    if ((ex as Win32Exception)?.NativeErrorCode == 740)
                     {
                         retVal = 1;
                         AppCataloger.Instance.RemoveCatalogEntry(appName);

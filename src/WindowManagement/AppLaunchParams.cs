@@ -52,12 +52,12 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
             set
             {
                 // An empty ExecStr is accepted only for URI apps.
-                if (string.IsNullOrEmpty(value) && !this.AppType.Equals(URI))
+                if (string.IsNullOrEmpty(value) && !URI.Equals(this.AppType))
                 {
                     this.logger.LogError(ClassName, nameof(ExecStr), "AppLaunchParam: ExecStr cannot be null unless it is URI!");
                     return;
                 }
-                if (this.AppType.Equals(Win32))
+                if (Win32.Equals(this.AppType))
                 {
                     // Win32 paths are expanded (e.g. %ProgramFiles%) and must name an existing
                     // file; the stored value is lower-cased.
@@ -82,7 +82,7 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
             {
                 // InitFile and WorkingDir are kept only for Win32 apps; for other types the value
                 // is dropped.
-                if (this.AppType.Equals(Win32))
+                if (Win32.Equals(this.AppType))
                 {
                     if (string.IsNullOrEmpty(value))
                     {
@@ -111,7 +111,7 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
             get => m_WorkingDir;
             set
             {
-                if (this.AppType.Equals(Win32))
+                if (Win32.Equals(this.AppType))
                 {
                     if (string.IsNullOrEmpty(value))
                     {
@@ -131,7 +131,8 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
 
         /// <summary>
         /// Order matters: ExecStr, InitFile and WorkingDir setters read AppType, so AppType must be
-        /// set first. If AppType was rejected it stays null and the following setters throw.
+        /// set first. If AppType was rejected it stays null, and the following setters treat the
+        /// entry as neither Win32 nor URI.
         /// </summary>
         [JsonConstructor]
         public AppLaunchParams(string appName, string appType, string execStr, string initFile, string args, string workingDir)

@@ -53,8 +53,8 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
         private List<string> ExecuteQuery(string query)
         {
             OleDbDataReader reader = null;
-            OleDbConnection connection = new OleDbConnection(connectionString);
-            OleDbCommand command = new OleDbCommand(query, connection);
+            using OleDbConnection connection = new OleDbConnection(connectionString);
+            using OleDbCommand command = new OleDbCommand(query, connection);
 
             List<string> appPaths = new List<string>();
             try
@@ -91,6 +91,10 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
                         "\n");
                 }
                 return appPaths;
+            }
+            finally
+            {
+                reader?.Close();
             }
         }
 

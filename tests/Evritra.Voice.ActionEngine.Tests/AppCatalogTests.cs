@@ -26,9 +26,11 @@ namespace Evritra.Voice.ActionEngine.Tests
         [Fact]
         public void UpdateStopsAtTheMissingStartMenuAndAliasesAreKeptInTheirFile()
         {
-            // Mono has no Start Menu folders: Update reads the alias file, then stops at the first folder.
-            Assert.Throws<ArgumentException>(() => catalog.Update("en", "aliases-test"));
+            // Mono has no Start Menu folders: Update reads the alias file, here an empty one, then stops at the first folder.
             string aliasFile = ConfigurationFileManager.Instance.CreatePathname("aliases-test", ConfigurationFileManager.WindowManagementFolders.Alias);
+            File.WriteAllText(aliasFile, "");
+            Assert.Throws<ArgumentException>(() => catalog.Update("en", "aliases-test"));
+            Assert.Empty(catalog.Aliases);
 
             catalog.AddAlias("Mail", "thunderbird");
             catalog.AddAlias(null, "thunderbird");
@@ -69,8 +71,8 @@ namespace Evritra.Voice.ActionEngine.Tests
 
             Assert.Equal("", new AppLaunchParams("web", AppLaunchParams.URI, "", null, null, null).ExecStr);
             Assert.Null(new AppLaunchParams("x", AppLaunchParams.Win32, null, null, null, null).ExecStr);
-            // A refused type stays unset, and the setters after it fail on it.
-            Assert.Throws<NullReferenceException>(() => new AppLaunchParams("x", "Exe", "/usr/bin/xclock", null, null, null));
+            // A refused type is logged and stays unset.
+            Assert.Null(new AppLaunchParams("x", "Exe", "/usr/bin/xclock", null, null, null).AppType);
         }
     }
 }
