@@ -57,8 +57,8 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
             {
                 repr += "\r\n    " + String.Format("{0}: {1} windows", t.AppConfigTitle, t.WinConfigs.Count);
             }
-            // Throws when MonitorConfig is null, which can happen for older stored layouts.
-            repr += this.MonitorConfig.ToString();
+            // Older stored layouts have no MonitorConfig, and then nothing is added for it.
+            repr += this.MonitorConfig?.ToString();
 
             return repr;
         }

@@ -86,12 +86,11 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
             {
                 try
                 { 
-                    // ExecStr must be a file path; a WinRT app ID or missing file fails, and only
-                    // ArgumentException is caught, so other exceptions reach the caller.
+                    // ExecStr must be a file path; a WinRT app ID or missing file fails.
                     var appIcon = System.Drawing.Icon.ExtractAssociatedIcon(ExecStr);
                     return appIcon;
                 }
-                catch (System.ArgumentException e)
+                catch (System.Exception e)
                 {
                     logger.LogDebug($"Exception when retrieving icon for application {e.Message}");
                     // Callers get null when no icon could be extracted.

@@ -122,6 +122,7 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
                 logger.LogWarning($"{className}", @"Initialize", $"'{this.layoutFilename}' not exist, make default layouts");
             }
 
+            WindowManager.Instance.MonitorUpdatedEvent -= OnMonitorUpdateEvent;
             WindowManager.Instance.MonitorUpdatedEvent += OnMonitorUpdateEvent;
             if (WindowManager.Instance.GetMonitorList().Count() > 1)
             {
@@ -132,6 +133,7 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
 
         private void RegisterEventHandlers()
         {
+            UnregisterEventHandlers();
             WindowManager.Instance.ForegroundWindowChanged += OnWindowEvent;
             WindowManager.Instance.ForegroundWindowSizeMoveStarted += OnWindowEvent;
             WindowManager.Instance.ForegroundWindowSizeMoveEnded += OnWindowEvent;
@@ -187,8 +189,8 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
                 // Takes a fresh snapshot for the new monitor set after any restore, so it reflects
                 // the restored positions.
                 UpdateLayoutReplug();
-                // Each event with more than one monitor subscribes again, so repeated changes
-                // between multi-monitor sets can attach OnWindowEvent more than once.
+                // RegisterEventHandlers drops the earlier subscriptions first, so repeated changes
+                // between multi-monitor sets attach OnWindowEvent once.
                 RegisterEventHandlers();
             }
             else
@@ -342,10 +344,8 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
             catch (Exception e)
             {
                 logger.LogError(@"LayoutManager", @"GenerateHWndWCPair", @"Failed for {0}", e.Message);
+                throw;
             }
-            // Reached only after an exception; the default pair has a zero handle and a null
-            // config.
-            return new KeyValuePair<IntPtr, WindowConfig>();
         }
 
         #endregion CTOR
@@ -1000,9 +1000,9 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
                     // Uses the saved monitor index against the current monitor list, so the index
                     // must still exist for this monitor set.
                     DisplayInfo oldDisplayInfo = WindowManager.Instance.GetMonitorList()[oldIdxMonitor];
-                    double l = oldDisplayInfo.Left + p.Value.MonitorInfo.PlacementFrac.frac_left *
+                    double l = oldDisplayInfo.WorkArea.Left + p.Value.MonitorInfo.PlacementFrac.frac_left *
                         (oldDisplayInfo.WorkArea.Right - oldDisplayInfo.WorkArea.Left);
-                    double t = oldDisplayInfo.Top + p.Value.MonitorInfo.PlacementFrac.frac_top *
+                    double t = oldDisplayInfo.WorkArea.Top + p.Value.MonitorInfo.PlacementFrac.frac_top *
                         (oldDisplayInfo.WorkArea.Bottom - oldDisplayInfo.WorkArea.Top);
                     double r = p.Value.MonitorInfo.PlacementFrac.frac_right *
                         (oldDisplayInfo.WorkArea.Right - oldDisplayInfo.WorkArea.Left);
@@ -1406,7 +1406,7 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
                         };
                         try
                         {
-                            Process proc = Process.Start(startInfo);
+                            using Process proc = Process.Start(startInfo);
                             proc.Refresh();
                             pid = proc.Id;
                         }

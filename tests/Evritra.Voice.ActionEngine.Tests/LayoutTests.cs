@@ -82,6 +82,7 @@ namespace Evritra.Voice.ActionEngine.Tests
             Assert.Equal(2, items["office"].NumWindows);
             Assert.False(items["office"].IsCorrupted);
             Assert.True(items["broken"].IsCorrupted);
+            Assert.Null(new LayoutDataGridItem.WindowDataGridItem { ExecStr = "Microsoft.WindowsCalculator_8wekyb3d8bbwe!App" }.AppIcon);
 
             Assert.True(layouts.FuzzySearchLayout("ofice", out List<string> found));
             Assert.Equal("office", found.First());
@@ -114,6 +115,8 @@ namespace Evritra.Voice.ActionEngine.Tests
                 Assert.Equal(termRect, term.Window.WindowRect);
                 Assert.Equal(Native.WindowPlacementState.ShowNormal, term.Window.ShowState);
             }
+            // A layout stored before monitor configurations were kept has none.
+            Assert.Equal(LayoutManager.TryOpenLayoutResult.Success, layouts.TryOpenLayoutWithoutLaunch(new Layout("old", new List<AppConfig>(), 2, null), false));
         }
 
         [Fact]
