@@ -226,6 +226,7 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
         /// </summary>
         private WindowWrapper m_previousForegroundWindow;
         private Dictionary<IntPtr, DisplayInfo> monitorDict = new Dictionary<IntPtr, DisplayInfo>();
+        private Dictionary<IntPtr, DisplayInfo> newMonitorDict;
         private static readonly ManualResetEvent _initEvent = new ManualResetEvent(false);
 
         // Not typing _Logger info in each function
@@ -334,9 +335,10 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
             try
             {
                 logger.LogInformation(className, "UnInit", $"WindowManagement destructor at {DateTime.Now:HH:mm:ss.fff}");
-                // Stopping the hooks ends event delivery; the events cleared below drop their
-                // subscribers. DisplaySettingsChanged stays attached here.
+                // Stopping the hooks and detaching DisplaySettingsChanged ends event delivery; the
+                // events cleared below drop their subscribers.
                 m_hooks.ForEach(h => h.Stop());
+                SystemEvents.DisplaySettingsChanged -= OnMonitorUpdate;
 
                 ForegroundWindowChanged = null;
                 NewWindowOpened = null;
@@ -602,18 +604,19 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
                 // first use, for the whole wait.
                 Thread.Sleep(2000); // allows time for monitor to update itself in the monitor documentation
             }
-            // A fresh dictionary is built and assigned, rather than the old one cleared, while
-            // readers may be enumerating the old one. The callback below adds to this new
-            // instance.
-            monitorDict = new Dictionary<IntPtr, DisplayInfo>();
+            // A fresh dictionary is built and assigned once it is filled, rather than the old one
+            // cleared, while readers may be enumerating the old one. The callback below adds to
+            // this new instance.
+            newMonitorDict = new Dictionary<IntPtr, DisplayInfo>();
             Native.EnumDisplayMonitors(IntPtr.Zero, IntPtr.Zero, MonitorEnumCallback, IntPtr.Zero);
 
             // Actually sort them by position "Left to Right, Top to Bottom" instead of arbitrary index (to fix cases like USB-C dock + 3 HDMI monitors + Win10)
-            DisplayInfo[] displayInfos = this.monitorDict.Values.OrderBy(m => m.Left).ThenBy(m => m.Top).ToArray();
+            DisplayInfo[] displayInfos = this.newMonitorDict.Values.OrderBy(m => m.Left).ThenBy(m => m.Top).ToArray();
             for (int i = 0; i < displayInfos.Length; i++)
             {
-                monitorDict[displayInfos[i].MonitorHandle].MonitorIndex = i;
+                newMonitorDict[displayInfos[i].MonitorHandle].MonitorIndex = i;
             }
+            monitorDict = newMonitorDict;
             var orderedListOfMonitors = MonitorList;
         }
 
@@ -654,10 +657,10 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
                     WorkArea = Native.RECT2Rect(monitorInfo.WorkArea),
                     XDpi = dpiX,
                     YDpi = dpiY,
-                    MonitorIndex = monitorDict.Count,
+                    MonitorIndex = newMonitorDict.Count,
                     MonitorDeviceID = displayDevice.DeviceID
                 };
-                monitorDict.Add(hMonitor, displayInfo);
+                newMonitorDict.Add(hMonitor, displayInfo);
             }
             // Returning true keeps EnumDisplayMonitors going even when GetMonitorInfo fails for
             // this monitor. That monitor is then left out of monitorDict.
@@ -803,12 +806,20 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
             if (!isWinRT)
             {
                 // if thread is waiting forever for a UI event, figure it is ignorable App like SystemSettings
-                using (ProcessThread thread = window.Process.Threads[0])
+                // A process that has exited meanwhile has no thread to read, and its window is skipped.
+                try
                 {
-                    if (thread.ThreadState == System.Diagnostics.ThreadState.Wait && thread.WaitReason == ThreadWaitReason.Suspended)
+                    using (ProcessThread thread = window.Process.Threads[0])
                     {
-                        return;
+                        if (thread.ThreadState == System.Diagnostics.ThreadState.Wait && thread.WaitReason == ThreadWaitReason.Suspended)
+                        {
+                            return;
+                        }
                     }
+                }
+                catch (Exception)
+                {
+                    return;
                 }
             }
 
@@ -1161,7 +1172,7 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
             Native.GetAncestor(hWnd, Native.GetAncestorFlags.GetRoot);
 
             // Don't activate owned/popup window.
-            if (GetLastVisibleActivePopUpOfWindow(Native.GetAncestor(hWnd, Native.GetAncestorFlags.GetRootOwner)) == IntPtr.Zero) return false;
+            if (GetLastVisibleActivePopUpOfWindow(Native.GetAncestor(hWnd, Native.GetAncestorFlags.GetRootOwner)) != hWnd) return false;
 
             // Don't activate certain Windows 11 apps that cannot be queried by WindowsRT or Win32
             var sb = new StringBuilder(256);
@@ -1299,7 +1310,7 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
         public bool TryMaximizeWindowOn(WindowWrapper w, int idxMonitor) {
 
             try {
-                System.Windows.Rect newMonitorRect = GetMonitorInfo(idxMonitor).WorkArea;
+                System.Windows.Rect newMonitorRect = GetMonitorInfo(idxMonitor >= 0 ? idxMonitor : w.IdxMonitor).WorkArea;
 
                 // if the monitor does not change, maximizes on the same monitor
                 // Number GetMonitorInfo(hMonitor, info).ToList<Number>().Slice(2,6) // for some reason hMonitor doesnt equal MonitorRect exactly (dpi scaling issue?)
@@ -1444,9 +1455,8 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
         {
             switch (monitorEnumeration){
                 case MonitorEnumeration.PrimaryDesktop: return PrimaryMonitorIdx;
-                // Returns the first non-primary monitor. With a single monitor FirstOrDefault
-                // gives null and this throws.
-                case MonitorEnumeration.ExtendedDesktop: return monitorDict.Values.Where(m => !m.IsPrimary).FirstOrDefault().MonitorIndex;
+                // Returns the first non-primary monitor, or -1 with a single monitor.
+                case MonitorEnumeration.ExtendedDesktop: return monitorDict.Values.Where(m => !m.IsPrimary).FirstOrDefault()?.MonitorIndex ?? -1;
                 default: return -1;
             }
         }

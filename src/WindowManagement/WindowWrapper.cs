@@ -494,8 +494,8 @@ namespace Evritra.Voice.ActionEngine.WindowManagement {
                 var monitor = WindowManager.Instance.GetMonitorList()[monIdx];
                 // For example, fractions (0.25, 0, 0.5, 1) on a 1920x1040 work area give offset
                 // 480, width 960 and height 1040.
-                double leftNew = monitor.Left + OldPlacementFrac.Item1 * (monitor.WorkArea.Right - monitor.WorkArea.Left);
-                double topNew = monitor.Top + OldPlacementFrac.Item2 * (monitor.WorkArea.Bottom - monitor.WorkArea.Top);
+                double leftNew = monitor.WorkArea.Left + OldPlacementFrac.Item1 * (monitor.WorkArea.Right - monitor.WorkArea.Left);
+                double topNew = monitor.WorkArea.Top + OldPlacementFrac.Item2 * (monitor.WorkArea.Bottom - monitor.WorkArea.Top);
                 double widthNew = OldPlacementFrac.Item3 * (monitor.WorkArea.Right - monitor.WorkArea.Left);
                 double heightNew = OldPlacementFrac.Item4 * (monitor.WorkArea.Bottom - monitor.WorkArea.Top);
                 WindowRect = new Rect(System.Convert.ToInt32(leftNew),

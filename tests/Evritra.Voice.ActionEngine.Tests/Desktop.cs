@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Threading;
+using System.Threading.Tasks;
 using Evritra.Voice.ActionEngine.WindowManagement;
 using Xunit;
 
@@ -10,13 +11,20 @@ using Xunit;
 namespace Evritra.Voice.ActionEngine.Tests
 {
     /// <summary>
-    /// Starts WindowManager on the stand-in desktop before any test window opens.
+    /// Starts WindowManager on the stand-in desktop, with a window open as on a user's desktop,
+    /// and closes that window before any test window opens.
     /// </summary>
     public sealed class DesktopFixture
     {
         public DesktopFixture()
         {
-            WindowManager.CreateInstanceInBackground().Wait();
+            using (var open = Process.Start(new ProcessStartInfo("/usr/bin/xterm") { UseShellExecute = false }))
+            {
+                TestApp.WaitUntil(() => Native.GetWindowThreadProcessId(Native.GetForegroundWindow(), out uint pid) != 0 && pid == open.Id, "xterm did not open");
+                Assert.True(Task.Run(() => WindowManager.CreateInstanceInBackground().Wait()).Wait(TimeSpan.FromSeconds(30)), "WindowManager did not start");
+                open.Kill();
+                open.WaitForExit();
+            }
         }
     }
 

@@ -95,6 +95,12 @@ namespace Evritra.Voice.ActionEngine.Tests
                 Assert.Equal(Native.WindowPlacementState.Maximize, app.Window.ShowState);
                 Assert.Equal(new Rect(1280, 0, 1024, 768), app.Window.WindowRect);
             }
+            // -1 maximizes the window on the monitor it is on.
+            using (var app = Clock(1400, 100, 300, 200))
+            {
+                Assert.True(manager.TryMaximizeWindowOn(app.Window, -1));
+                Assert.Equal(new Rect(1280, 0, 1024, 768), app.Window.WindowRect);
+            }
         }
 
         [Fact]
