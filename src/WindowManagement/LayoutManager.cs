@@ -504,9 +504,9 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
         {
             // Entries are (score, |saved window count − group size|, group index); only groups
             // whose first window's process name matches exactly are candidates.
-            var possibleMatches = new LinkedList<(double, int, int)>();
+            var possibleMatches = new LinkedList<(double Score, int CountDiff, int GroupIdx)>();
             double maxScore = 0;
-            int rightNo = int.MaxValue;
+            int minCountDiff = int.MaxValue;
             for (int i = 0; i < windowGroups.Count; i++)
             {
                 var current = windowGroups[i];
@@ -514,15 +514,15 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
                 {
                     var score = WindowScore(current[0], app.WinConfigs[0]);
                     maxScore = score.Score > maxScore ? score.Score : maxScore;
-                    var wrongNo = Math.Abs(app.WinConfigs.Count - current.Count);
-                    rightNo = wrongNo < rightNo ? wrongNo : rightNo;
-                    possibleMatches.AddLast((score.Score, wrongNo, i));
+                    var countDiff = Math.Abs(app.WinConfigs.Count - current.Count);
+                    minCountDiff = countDiff < minCountDiff ? countDiff : minCountDiff;
+                    possibleMatches.AddLast((score.Score, countDiff, i));
                 }
             }
 
             //we couldn't find ain match, a new window is needed
             if (possibleMatches.Count == 0) { return -1; }
-            if (possibleMatches.Count == 1) { return possibleMatches.First.Value.Item3; }
+            if (possibleMatches.Count == 1) { return possibleMatches.First.Value.GroupIdx; }
 
             //weed out matches based on score
             var cur = possibleMatches.First;
@@ -531,7 +531,7 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
                 var nxt = cur.Next;
                 // First pass compares whole-number scores only, so groups differing just in the
                 // fuzzy fraction survive. Example: maxScore 2.7 keeps 2.1 and drops 1.9.
-                if (Math.Truncate(cur.Value.Item1) < Math.Truncate(maxScore))
+                if (Math.Truncate(cur.Value.Score) < Math.Truncate(maxScore))
                 {
                     possibleMatches.Remove(cur);
                 }
@@ -539,16 +539,16 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
             }
 
             //out of all possible matches we have found, there is only one match, return it
-            if (possibleMatches.Count == 1) { return possibleMatches.First.Value.Item3; }
+            if (possibleMatches.Count == 1) { return possibleMatches.First.Value.GroupIdx; }
 
             //weed out matches based on match count
-            rightNo = possibleMatches.Min(m => m.Item2);
+            minCountDiff = possibleMatches.Min(m => m.CountDiff);
             cur = possibleMatches.First;
             while (cur != null)
             {
                 var nxt = cur.Next;
                 // Second pass keeps groups whose window count differs least from the saved app.
-                if (cur.Value.Item2 > rightNo)
+                if (cur.Value.CountDiff > minCountDiff)
                 {
                     possibleMatches.Remove(cur);
                 }
@@ -556,23 +556,23 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
             }
 
             //out of all possible matches we have found, there is only one match, return it
-            if (possibleMatches.Count == 1) { return possibleMatches.First.Value.Item3; }
+            if (possibleMatches.Count == 1) { return possibleMatches.First.Value.GroupIdx; }
 
             //weed out matches based on score again
-            maxScore = possibleMatches.Max(m => m.Item1);
+            maxScore = possibleMatches.Max(m => m.Score);
             cur = possibleMatches.First;
             while (cur != null)
             {
                 var nxt = cur.Next;
                 // Last pass keeps the best exact score among the survivors, so First is never
                 // null here.
-                if (cur.Value.Item1 < maxScore)
+                if (cur.Value.Score < maxScore)
                 {
                     possibleMatches.Remove(cur);
                 }
                 cur = nxt;
             }
-            return possibleMatches.First.Value.Item3;
+            return possibleMatches.First.Value.GroupIdx;
         }
 
         private struct WinMatchResult
@@ -760,11 +760,11 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
                 // Win32 windows must match both process name and executable path; WinRT windows
                 // must match the AppUserModelId. A Win32 window checked against a WinRT config, or
                 // the reverse, passes both tests.
-                bool apsDoesntAddiumNotMatch = !inputWinRT && !curWindow.IsWinRT && (curWindow.ProcessName != curAppConfigs[appIdx].ProcessName ||
+                bool win32Mismatch = !inputWinRT && !curWindow.IsWinRT && (curWindow.ProcessName != curAppConfigs[appIdx].ProcessName ||
                         curWindow.ProcessFileName != curAppConfigs[appIdx].LaunchParams.ExecStr);
-                bool addiumnotMatch = inputWinRT && curWindow.IsWinRT &&
+                bool winRTMismatch = inputWinRT && curWindow.IsWinRT &&
                         curWindow.AppUserModeId != curAppConfigs[appIdx].LaunchParams.ExecStr;
-                if (apsDoesntAddiumNotMatch | addiumnotMatch)
+                if (win32Mismatch | winRTMismatch)
                 {
                     logger.LogInformation(
                         $"{className}", @"NewWindowOpenedHandler", @" NOT MY PROB, Looking for " + curAppConfigs[appIdx].AppConfigTitle +

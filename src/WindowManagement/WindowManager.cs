@@ -1034,10 +1034,10 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
                 logger.LogDebug(className, "TForegroundWindowEvent", 
                     $"HandleforegroundWindowEvent(tid={threadId}) created newwindow {newWindow.WindowShortName}, m_windows has {m_windows.Count} entries.");
                 //new window events. Only for user's new app window, not for dialog boxes, or our programs that create windows
-                bool cond1 = (newWindow.AppInitDone == WindowWrapper.WrapperStatus.InitOk || newWindow.AppInitDone == WindowWrapper.WrapperStatus.NA_Win32);
+                bool appInitDone = (newWindow.AppInitDone == WindowWrapper.WrapperStatus.InitOk || newWindow.AppInitDone == WindowWrapper.WrapperStatus.NA_Win32);
                 if (!String.IsNullOrEmpty(newWindow.ProcessName)
                     && !String.Equals(newWindow.ProcessName, "idle", StringComparison.InvariantCultureIgnoreCase)
-                    && cond1
+                    && appInitDone
                     && !newWindow.IsElevated) {
 
 
