@@ -1004,13 +1004,11 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
                         (oldDisplayInfo.WorkArea.Right - oldDisplayInfo.WorkArea.Left);
                     double t = oldDisplayInfo.WorkArea.Top + p.Value.MonitorInfo.PlacementFrac.frac_top *
                         (oldDisplayInfo.WorkArea.Bottom - oldDisplayInfo.WorkArea.Top);
-                    double r = p.Value.MonitorInfo.PlacementFrac.frac_right *
+                    double width = p.Value.MonitorInfo.PlacementFrac.frac_width *
                         (oldDisplayInfo.WorkArea.Right - oldDisplayInfo.WorkArea.Left);
-                    double b = p.Value.MonitorInfo.PlacementFrac.frac_bottom *
+                    double height = p.Value.MonitorInfo.PlacementFrac.frac_height *
                         (oldDisplayInfo.WorkArea.Bottom - oldDisplayInfo.WorkArea.Top);
-                    // Right and bottom are the fraction times the work-area size, not offsets from
-                    // left and top.
-                    Rect windowRect = new Rect(((int)l), ((int)t), ((int)r), ((int)b));
+                    Rect windowRect = new Rect((int)l, (int)t, (int)width, (int)height);
 
                     Native.WINDOWPLACEMENT wp = new Native.WINDOWPLACEMENT();
                     wp.Length = (uint)System.Runtime.InteropServices.Marshal.SizeOf(wp);

@@ -10,7 +10,7 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
     {
         public bool IsMaximized;
         public bool IsMinimized;
-        public (double frac_left, double frac_top, double frac_right, double frac_bottom) PlacementFrac;
+        public (double frac_left, double frac_top, double frac_width, double frac_height) PlacementFrac;
         public Rect WindowRect;
         public Native.WINDOWPLACEMENT WindowPlacement;
         public Rect MonitorRect;
