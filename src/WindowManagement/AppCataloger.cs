@@ -1231,7 +1231,7 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
         public static (string LinkName, string Target, string WorkingDirectory, string LinkArguments) GetLinkInfo(string path)
         {
             var shellLink = new Native.ShellLink();
-            ((Native.IPersistFile)shellLink).Load(path, (uint)0);
+            ((Native.IPersistFile)shellLink).Load(path, 0);
 
             // A single 260-character buffer is reused. Each Get call overwrites it, so every value
             // has to be copied out with ToString before the next call.

@@ -128,9 +128,9 @@ Launching app {this.appName}:
                 try
                 {
                     this.appProcess = Process.Start(applaunchParams);
-                    // One-shot timer: due after 10000 ms (10 seconds), period -1 so it never
-                    // repeats; on expiry it unsubscribes the window handler.
-                    this.handlerTimer = new Timer(new TimerCallback(this.ApplaunchTimeoutHandler), null, APP_HANDLER_TIMEOUT, -1 /*TIMER_INFINITE*/);
+                    // One-shot timer: due after APP_HANDLER_TIMEOUT, with an infinite period so it
+                    // never repeats; on expiry it unsubscribes the window handler.
+                    this.handlerTimer = new Timer(new TimerCallback(this.ApplaunchTimeoutHandler), null, APP_HANDLER_TIMEOUT, Timeout.Infinite);
                     this.logger.LogInformation(ClassName, nameof(DoAppLaunch), $@"AppLaunch({DateTime.Now:0:h:mm:ss.fff}) Added handler timeout");
                     retVal = 0;
                 }
@@ -163,7 +163,7 @@ Launching app {this.appName}:
                 try
                 {
                     Native.LaunchWinRTApp_ModelId(appInfo.ExecStr, appInfo.Args);
-                    this.handlerTimer = new Timer(new TimerCallback(this.ApplaunchTimeoutHandler), null, APP_HANDLER_TIMEOUT, -1 /*TIMER_INFINITE*/);
+                    this.handlerTimer = new Timer(new TimerCallback(this.ApplaunchTimeoutHandler), null, APP_HANDLER_TIMEOUT, Timeout.Infinite);
                     this.logger.LogInformation(ClassName, nameof(DoAppLaunch), $@"AppLaunch({DateTime.Now:0:h:mm:ss.fff}) Added handler timeout");
                     retVal = 0;
                 }
@@ -180,7 +180,7 @@ Launching app {this.appName}:
                 try
                 {
                      Process.Start(appInfo.ExecStr);
-                     this.handlerTimer = new Timer(new TimerCallback(this.ApplaunchTimeoutHandler), null, APP_HANDLER_TIMEOUT, -1 /*TIMER_INFINITE*/);
+                     this.handlerTimer = new Timer(new TimerCallback(this.ApplaunchTimeoutHandler), null, APP_HANDLER_TIMEOUT, Timeout.Infinite);
                      this.logger.LogInformation(ClassName, nameof(DoAppLaunch), $@"AppLaunch({DateTime.Now:0:h:mm:ss.fff}) Added handler timeout");
                      retVal = 0;
                 }
@@ -229,7 +229,7 @@ Launching app {this.appName}:
                 {
                     // For WinRT nothing is closed here; a timeout timer is started and 0 is
                     // returned.
-                    this.handlerTimer = new Timer(new TimerCallback(this.ApplaunchTimeoutHandler), null, APP_HANDLER_TIMEOUT, -1 /*TIMER_INFINITE*/);
+                    this.handlerTimer = new Timer(new TimerCallback(this.ApplaunchTimeoutHandler), null, APP_HANDLER_TIMEOUT, Timeout.Infinite);
                     this.logger.LogInformation(ClassName, nameof(DoAppClose), $@"AppLaunch({DateTime.Now:0:h:mm:ss.fff}) Added handler timeout");
                     retVal = 0;
                 }

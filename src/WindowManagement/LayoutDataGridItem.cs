@@ -87,8 +87,7 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
                 try
                 { 
                     // ExecStr must be a file path; a WinRT app ID or missing file fails.
-                    var appIcon = System.Drawing.Icon.ExtractAssociatedIcon(ExecStr);
-                    return appIcon;
+                    return System.Drawing.Icon.ExtractAssociatedIcon(ExecStr);
                 }
                 catch (System.Exception e)
                 {

@@ -93,8 +93,7 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
         {
             /*** Adjust to screen resolution ***/
             DisplayInfo myDI = WindowManager.Instance.GetMonitorInfo(MonitorInfo.IdxMonitor, true);
-            Rect output = CalcRect(myDI);
-            return output;
+            return CalcRect(myDI);
         }
 
         // Calculates actual 'Rect' from proportional format

@@ -1287,7 +1287,7 @@ namespace Evritra.Voice.ActionEngine.WindowManagement
                 var winConfig = new WindowConfig(true, w.ProcessName, w.IsWinRT ? w.AppUserModeId : w.ProcessFileName, w.IsWinRT, monitorInfo, w.VirtualDesktopId);
 
                 //prevents the window from snapping bigger than it was before when restoring
-                Native.ShowWindow(w.WindowHandle, 1); // Native.WindowPlacementState.ActivateAndDisplayNormalSize
+                Native.ShowWindow(w.WindowHandle, (int)Native.WindowPlacementState.ShowNormal);
 
                 WindowManager.Instance.ResizeOrMaxWindow(w, winConfig, WindowManager.ResizeWindowPurpose.Snap, true);
 

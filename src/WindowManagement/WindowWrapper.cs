@@ -62,7 +62,7 @@ namespace Evritra.Voice.ActionEngine.WindowManagement {
                         }
                     }
                     else {
-                        m_WindowShortName = $"{{Handle={WindowHandle}, Win32-app {ProcessName}({(int)ProcessID})}}";
+                        m_WindowShortName = $"{{Handle={WindowHandle}, Win32-app {ProcessName}({ProcessID})}}";
                     }
                     return m_WindowShortName;
                 }
